@@ -1,0 +1,17 @@
+namespace econnect.sync
+{
+    public static class OAuthConstants
+    {
+        public const string BaseUrl = "https://auth.service.example/connect/";
+        public const string ClientSecret = "CLIENT_SECRET_PLACEHOLDER";
+        /// <summary>
+        /// offline_access asks the server for a refresh token.
+        /// </summary>
+        public const string Scope = "econnect-api offline_access";
+        /// <summary>
+        /// BaseUrl ends with a slash, so the endpoint names are appended directly.
+        /// </summary>
+        public const string AuthorizeUrl = BaseUrl + "authorize";
+        public const string AccessTokenUrl = BaseUrl + "token";
+    }
+}
