@@ -218,7 +218,7 @@ namespace econnect.sync
         protected override bool ExecuteOutputGeneralProduction(RemoteDataGeneralProduction remoteData,
             ref DateTime? lastDateTime)
         {
-            if (DataSourceCsv.OutputType == CsvOutputType.Gesin)
+            if (DataSourceCsv.OutputType == CsvOutputType.Dorvotix)
             {
                 return ExecuteOutputGeneralProductionGesin(remoteData, ref lastDateTime);
             }

@@ -1,8 +1,6 @@
-using Raldanor.DataAccess;
 using System;
 using log4net;
 using CSScriptLib;
-using Raldanor.Core.Utils;
 
 namespace econnect.sync
 {

@@ -1,4 +1,3 @@
-using Raldanor.DataAccess;
 using log4net;
 
 namespace econnect.sync

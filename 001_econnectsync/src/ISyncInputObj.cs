@@ -1,6 +1,5 @@
 using System;
 using econnect;
-using Raldanor.DataAccess;
 
 namespace econnect.sync
 {

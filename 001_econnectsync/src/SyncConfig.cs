@@ -152,9 +152,9 @@ namespace econnect.sync
                     return false;
                 }
 
-                // Every trigger except Manual needs a parameter, such as the cron expression used
+                // Every trigger except Once needs a parameter, such as the cron expression used
                 // for Schedule.
-                if (Data.Trigger.Type != SyncConfigTriggerType.Manual && string.IsNullOrWhiteSpace(Data.Trigger.Parameter))
+                if (Data.Trigger.Type != SyncConfigTriggerType.Once && string.IsNullOrWhiteSpace(Data.Trigger.Parameter))
                 {
                     Data = null;
                     _delegate.OnError("Invalid Trigger paràmeter");

@@ -1,5 +1,3 @@
-using econnect.sync.entities;
-using econnect.sync.helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,3 @@
-using econnect.sync.entities;
-using econnect.sync.helpers;
 using System.Threading.Tasks;
 
 namespace econnect.sync

@@ -49,8 +49,8 @@ namespace econnect.sync
 
             if (!trigger.Start())
             {
-                // With trigger type None a failed start is expected, so no error is logged.
-                if (Config.Data.Trigger.Type != TriggerType.None)
+                // With trigger type Once a false start is expected, so no error is logged.
+                if (Config.Data.Trigger.Type != SyncConfigTriggerType.Once)
                 {
                     _delegate.OnError("Couldn't start the Trigger, check the configuration");
                 }

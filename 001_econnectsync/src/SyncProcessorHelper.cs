@@ -11,8 +11,8 @@ public class SyncProcessorHelper
     {
         switch (dataSource.Type)
         {
-            case DataSourceType.Sql:
-            case DataSourceType.XmlFile:
+            case DataSourceType.Database:
+            case DataSourceType.Files:
                 IConnection conn = dataSource.CreateConnection(del);
                 if ((conn != null) && conn.Open(dataSource.Source))
                 {

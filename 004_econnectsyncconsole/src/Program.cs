@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 using econnect.sync;
 
@@ -26,6 +27,9 @@ namespace econnect.sync.console
             foreach (var param in args)
                 if (param.ToLower() == "-silent" || param.ToLower() == "silent" || param.ToLower() == "/silent")
                     IsSilent = true;
+
+            // log4net is configured before SyncManager logs anything.
+            log4net.Config.XmlConfigurator.Configure(new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
 
             manager = new SyncManager();
 
