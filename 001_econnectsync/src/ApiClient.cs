@@ -314,7 +314,7 @@ namespace econnect.sync {
             requestBuilder.Add ("refresh_token", refreshToken);
             requestBuilder.Add ("client_id", clientId);
             requestBuilder.Add ("client_secret", "secret");
-            var ret = await DoPost<RefreshTokenData> ("https://auth.vendor.example/connect/token", requestBuilder, false);
+            var ret = await DoPost<RefreshTokenData> (OAuthConstants.AccessTokenUrl, requestBuilder, false);
             return ret;
         }
         /// <summary>

@@ -2,7 +2,10 @@ namespace econnect.sync
 {
     public static class OAuthConstants
     {
-        public const string BaseUrl = "https://auth.service.example/connect/";
+        /// <summary>
+        /// A writable static, like ApiConstants.BaseUrl, so the config can point it elsewhere.
+        /// </summary>
+        public static string BaseUrl = "https://auth.service.example/connect/";
         public const string ClientSecret = "CLIENT_SECRET_PLACEHOLDER";
         /// <summary>
         /// offline_access asks the server for a refresh token.
@@ -11,7 +14,7 @@ namespace econnect.sync
         /// <summary>
         /// BaseUrl ends with a slash, so the endpoint names are appended directly.
         /// </summary>
-        public const string AuthorizeUrl = BaseUrl + "authorize";
-        public const string AccessTokenUrl = BaseUrl + "token";
+        public static string AuthorizeUrl => BaseUrl + "authorize";
+        public static string AccessTokenUrl => BaseUrl + "token";
     }
 }

@@ -33,6 +33,16 @@ namespace econnect.sync
         /// A null value means the expiry time is not known.
         /// </summary>
         public DateTime? ExpiresUtc { get; set; }
+
+        /// <summary>
+        /// Optional base address of the REST API; unset keeps ApiConstants.BaseUrl.
+        /// </summary>
+        public string ApiUrl { get; set; }
+
+        /// <summary>
+        /// Optional base address of the OAuth endpoints; unset keeps OAuthConstants.BaseUrl.
+        /// </summary>
+        public string AuthUrl { get; set; }
     }
 
     public class WebSocketConfigData
@@ -42,6 +52,16 @@ namespace econnect.sync
         public string Password { get; set; }
 
         public string ProductionStatusChangedScriptPath { get; set; }
+
+        /// <summary>
+        /// Optional base address of the API that logs the websocket client in.
+        /// </summary>
+        public string ApiUrl { get; set; }
+
+        /// <summary>
+        /// Optional address of the websocket.
+        /// </summary>
+        public string Url { get; set; }
     }
 
     public class SyncConfigTrigger

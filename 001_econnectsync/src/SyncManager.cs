@@ -38,6 +38,24 @@ namespace econnect.sync
                 return false;
             }
 
+            // The service's addresses, when the config sets them; unset keeps the built-in ones.
+            if (!String.IsNullOrWhiteSpace(Config.Data.Auth.ApiUrl))
+            {
+                ApiConstants.BaseUrl = Config.Data.Auth.ApiUrl;
+            }
+            if (!String.IsNullOrWhiteSpace(Config.Data.Auth.AuthUrl))
+            {
+                OAuthConstants.BaseUrl = Config.Data.Auth.AuthUrl;
+            }
+            if (!String.IsNullOrWhiteSpace(Config.Data.WebSocket?.ApiUrl))
+            {
+                Raldanor.EConnect.ApiConstants.BaseUrl = Config.Data.WebSocket.ApiUrl;
+            }
+            if (!String.IsNullOrWhiteSpace(Config.Data.WebSocket?.Url))
+            {
+                ((END4WebSocketClient)_websocketclient).SetBaseWebSocketUrl(Config.Data.WebSocket.Url);
+            }
+
             Helper = new SyncHelper(Config, _delegate);
 
             var trigger = SyncTriggerHelper.Create(Config.Data.Trigger.Type, Helper);
