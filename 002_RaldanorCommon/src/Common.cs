@@ -15,12 +15,9 @@ namespace Raldanor.Common
         /// </summary>
         public static string GetAssemblyPath(Assembly assembly)
         {
-            if (assembly == null)
-            {
-                return AppDomain.CurrentDomain.BaseDirectory;
-            }
+            string folder = assembly == null ? AppDomain.CurrentDomain.BaseDirectory : Path.GetDirectoryName(assembly.Location);
 
-            return Path.GetDirectoryName(assembly.Location) + Path.DirectorySeparatorChar;
+            return folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         }
     }
 }

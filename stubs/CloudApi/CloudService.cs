@@ -6,7 +6,7 @@
 //   POST Public/Login/             login of the websocket user
 //   websocket (any path)           AUTH, PING/PONG, NOTIFYCHANGES and relayed events
 // Inspection endpoints for tests:
-//   GET  _test/batches/{Type}      the items received in Batch/{Type}/
+//   GET  _test/batches/{Type}      the arrays received in Batch/{Type}/, one per request
 //   POST _test/events              a STAT, DEVCHANGE or PRODSTATUS message, relayed to the
 //                                  websocket clients subscribed to it; answers {"relayed": n}
 using System.Globalization;
@@ -146,7 +146,7 @@ class CloudService
         lock (_lock)
         {
             if (!_batches.TryGetValue(type, out var kept)) _batches[type] = kept = new JsonArray();
-            foreach (var item in items) kept.Add(item?.DeepClone());
+            kept.Add(items.DeepClone());
         }
         return (200, null);
     }
