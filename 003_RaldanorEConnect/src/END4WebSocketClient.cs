@@ -212,7 +212,7 @@ namespace Raldanor.EConnect
             // Late ProcessMessage or Disconnected triggers from a socket already torn down are
             // ignored here instead of throwing.
             machine.Configure(State.Disconnected)
-                .OnActivate(() => Disconnected())
+                .OnEntry(() => Disconnected())
                 .Permit(Trigger.Connect, State.Connecting)
                 .Ignore(Trigger.ProcessMessage)
                 .Ignore(Trigger.Disconnected);
