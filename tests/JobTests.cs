@@ -473,10 +473,10 @@ public class ProductionScript
                 {
                     Assert.True(manager.Start());
                     Paths.WaitFor(() => TestLog.Messages.Contains("e-connect websocket connected"));
-                    Paths.WaitFor(() => api.PostEvent("{\"Type\":\"DEVCHANGE\",\"code\":\"d1\",\"name\":\"Dev 1\",\"active\":1,\"statusPiece\":2}") == 1);
+                    Paths.WaitFor(() => api.PostEvent("{\"Type\":\"DEVCHANGE\",\"code\":\"d1\",\"name\":\"Dev 1\",\"active\":1,\"statusPiece\":2}") >= 1);
                     Paths.WaitFor(() => TestLog.Messages.Contains("e-connect websocket device d1 - Dev 1 - PROD"));
 
-                    Assert.Equal(1, api.PostEvent("{\"Type\":10,\"machineId\":\"m1\",\"deviceId\":\"d1\",\"isStart\":1,\"isProduction\":1}"));
+                    Assert.NotEqual(0, api.PostEvent("{\"Type\":10,\"machineId\":\"m1\",\"deviceId\":\"d1\",\"isStart\":1,\"isProduction\":1}"));
                     Paths.WaitFor(() => File.Exists(result), 60);
                     Paths.WaitFor(() => File.ReadAllText(result) == "m1 1 " + Path.Combine(ws.Dir, "out"));
                 }

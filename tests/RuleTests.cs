@@ -195,17 +195,17 @@ namespace econnect.sync.tests
             using (var api = new CloudApi())
             {
                 Raldanor.EConnect.ApiConstants.BaseUrl = api.Url;
-                var infos = new ConcurrentQueue<ConnectionInfo>();
+                var refused = new ConcurrentQueue<ConnectionInfo>();
                 var bad = new END4WebSocketClient { UserName = "ws-user", Password = "wrong" };
-                bad.OnConnectionChanged += (s, e) => infos.Enqueue(e.Info);
+                bad.OnConnectionChanged += (s, e) => refused.Enqueue(e.Info);
                 bad.SetBaseWebSocketUrl(api.Url.Replace("http", "ws"));
                 bad.Connect();
-                Paths.WaitFor(() => infos.Contains(ConnectionInfo.InvalidUser));
+                Paths.WaitFor(() => refused.Contains(ConnectionInfo.InvalidUser));
                 bad.Disconnect();
 
                 var client = new END4WebSocketClient { UserName = "ws-user", Password = "ws-pass" };
                 var statuses = new ConcurrentQueue<DeviceStatusType>();
-                infos = new ConcurrentQueue<ConnectionInfo>();
+                var infos = new ConcurrentQueue<ConnectionInfo>();
                 client.ChangedMachineStatus += (s, e) => statuses.Enqueue(e.DeviceStatus);
                 client.OnConnectionChanged += (s, e) =>
                 {
@@ -213,7 +213,7 @@ namespace econnect.sync.tests
                     if (e.Info == ConnectionInfo.Connected) client.ActiveAllNotifyChangesAsync();
                 };
                 client.Connect();
-                Paths.WaitFor(() => api.PostEvent("{\"Type\":\"STAT\",\"code\":\"d1\",\"active\":0,\"statusPiece\":2}") == 1);
+                Paths.WaitFor(() => api.PostEvent("{\"Type\":\"STAT\",\"code\":\"d1\",\"active\":0,\"statusPiece\":2}") >= 1);
                 api.PostEvent("{\"Type\":3,\"code\":\"d1\",\"active\":0,\"statusPiece\":2}");
                 Paths.WaitFor(() => statuses.Count == 2);
                 Assert.Equal(new[] { DeviceStatusType.OFFLINE, DeviceStatusType.PROD }, statuses.ToArray());

@@ -106,6 +106,11 @@ namespace econnect.sync
                 _trigger.Stop();
                 _trigger = null;
             }
+            // The websocket was connected by Start when a user name was set.
+            if (!String.IsNullOrWhiteSpace(_websocketclient.UserName))
+            {
+                _websocketclient.Disconnect();
+            }
         }
 
         private void _websocketclient_OnConnectionChanged(object sender, ConnectionStatusEventArgs e)
