@@ -150,25 +150,29 @@ namespace econnect.sync.tests
             }
         }
 
-        [Fact]
-        public void DatabaseInputBindsLastModifiedAndMovesTheItemWatermarkOn()
+        [Theory]
+        [InlineData(DataSourceDatabaseType.MySql, Db.MySql)]
+        [InlineData(DataSourceDatabaseType.PostgreSql, Db.PostgreSql)]
+        public void DatabaseInputSendsEveryTypeFromTheRunsWatermarkAndMovesItOn(DataSourceDatabaseType type, string source)
         {
-            Db.Execute("DROP TABLE IF EXISTS phases; CREATE TABLE phases (Code VARCHAR(20), Description VARCHAR(50), LastModified DATETIME);" +
-                       "INSERT INTO phases VALUES ('10', 'Turning', '2026-01-01 10:00:00'), ('20', 'Milling', '2026-01-02 10:00:00');");
+            Db.Execute("DROP TABLE IF EXISTS parts; CREATE TABLE parts (Code VARCHAR(20), Description VARCHAR(50), LastModified TIMESTAMP);" +
+                       "INSERT INTO parts VALUES ('10', 'Turning', '2026-01-01 10:00:00'), ('20', 'Milling', '2026-01-02 10:00:00');", type);
             using (var api = new CloudApi())
             using (var ws = new Workspace())
             {
                 var item = new SyncItemInput
                 {
-                    Name = "Phases", DataSourceId = 1, DataType = SyncDataTypeInput.Phase,
-                    Expression = "SELECT Code, Description, LastModified FROM phases WHERE LastModified > {lastmodified} ORDER BY LastModified"
+                    Name = "Parts", DataSourceId = 1, DataType = SyncDataTypeInput.Reference | SyncDataTypeInput.Phase,
+                    Expression = "SELECT Code, Description, LastModified FROM parts WHERE LastModified > {lastmodified} ORDER BY LastModified"
                 };
-                Workspace.Sync(ws.Config(api, new DataSource[] { Workspace.Database(1, DataSourceDatabaseType.MySql, Db.MySql) }, new[] { item }));
+                Workspace.Sync(ws.Config(api, new DataSource[] { Workspace.Database(1, type, source) }, new[] { item }));
+                Assert.Equal(new[] { "10", "20" }, api.Items("References").Select(p => (string)p["Code"]));
                 Assert.Equal(new[] { "10", "20" }, api.Items("Phases").Select(p => (string)p["Code"]));
                 Assert.Equal(new DateTime(2026, 1, 2, 10, 0, 0), ws.Reload().Input[0].LastModified);
 
-                Db.Execute("INSERT INTO phases VALUES ('30', 'Drilling', '2026-01-03 10:00:00')");
+                Db.Execute("INSERT INTO parts VALUES ('30', 'Drilling', '2026-01-03 10:00:00')", type);
                 Workspace.Sync(new SyncConfig(Path.Combine(ws.Dir, "config.xml"), TestLog.Delegate) { Data = ws.Reload() });
+                Assert.Equal("30", (string)api.Batches("References").Last().Single()["Code"]);
                 Assert.Equal("30", (string)api.Batches("Phases").Last().Single()["Code"]);
             }
         }

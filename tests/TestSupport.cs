@@ -1,8 +1,10 @@
 using log4net.Appender;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
+using Npgsql;
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -137,18 +139,21 @@ namespace econnect.sync.tests
     }
 
     /// <summary>
-    /// The test database of tests/run.sh.
+    /// The test databases of tests/run.sh.
     /// </summary>
     public static class Db
     {
         public const string MySql = "Server=127.0.0.1;Port=3306;Database=econnectsync_test;Uid=econnect;Pwd=econnect;SslMode=None";
         public const string Odbc = "Driver={MariaDB Unicode};Server=127.0.0.1;Port=3306;Database=econnectsync_test;User=econnect;Password=econnect;";
 
-        public static object Execute(string sql)
+        public const string PostgreSql = "Host=127.0.0.1;Port=5432;Database=econnectsync_test;Username=econnect;Password=econnect";
+
+        public static object Execute(string sql, DataSourceDatabaseType type = DataSourceDatabaseType.MySql)
         {
-            using (var connection = new MySqlConnection(MySql))
-            using (var command = new MySqlCommand(sql, connection))
+            using (var connection = type == DataSourceDatabaseType.PostgreSql ? (DbConnection)new NpgsqlConnection(PostgreSql) : new MySqlConnection(MySql))
+            using (var command = connection.CreateCommand())
             {
+                command.CommandText = sql;
                 connection.Open();
                 return command.ExecuteScalar();
             }

@@ -24,6 +24,10 @@ namespace econnect.sync
             // Null becomes DBNull.Value so the value is sent as SQL NULL.
             if (value == null)
                 return new NpgsqlParameter(name, DBNull.Value);
+            // A string goes untyped so the server infers its type, as {LastModified} against a
+            // timestamp column.
+            if (value is string)
+                return new NpgsqlParameter(name, NpgsqlTypes.NpgsqlDbType.Unknown) { Value = value };
             return new NpgsqlParameter(name, value);
         }
 

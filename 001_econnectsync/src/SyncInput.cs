@@ -44,6 +44,10 @@ namespace econnect.sync
                 var updateItemLastExecuted = processor.DataSource.Type == DataSourceType.Database;
                 var sentGroups = new RowsGroupped();
                 DateTime? newestLastModified = null;
+                // Every type compares its rows with the watermark the item had when the run began;
+                // the item ends on the newest row that any type sent.
+                var runLastModified = item.LastModified;
+                var sentLastModified = runLastModified;
 
                 foreach (var group in groups)
                 {
@@ -56,7 +60,12 @@ namespace econnect.sync
                         }
 
                         var inputObj = processor.GetSyncInputObject(type, helper);
+                        item.LastModified = runLastModified;
                         sent &= inputObj.ProcessInputRows(processor, item, group.Rows, updateItemLastExecuted, ElementsForBatch, new Rows(), ref newestLastModified);
+                        if (!sentLastModified.HasValue || item.LastModified > sentLastModified)
+                        {
+                            sentLastModified = item.LastModified;
+                        }
                     }
 
                     if (sent)
@@ -65,6 +74,7 @@ namespace econnect.sync
                     }
                 }
 
+                item.LastModified = sentLastModified;
                 processor.SetInputProcessed(item, sentGroups, newestLastModified);
             }
 
