@@ -170,10 +170,12 @@ namespace econnect.sync.tests
                 Assert.Equal(new[] { "10", "20" }, api.Items("Phases").Select(p => (string)p["Code"]));
                 Assert.Equal(new DateTime(2026, 1, 2, 10, 0, 0), ws.Reload().Input[0].LastModified);
 
-                Db.Execute("INSERT INTO parts VALUES ('30', 'Drilling', '2026-01-03 10:00:00')", type);
+                // The newest row has no code, so the watermark stays on the last row sent.
+                Db.Execute("INSERT INTO parts VALUES ('30', 'Drilling', '2026-01-03 10:00:00'), ('', 'Blank', '2026-01-04 10:00:00')", type);
                 Workspace.Sync(new SyncConfig(Path.Combine(ws.Dir, "config.xml"), TestLog.Delegate) { Data = ws.Reload() });
                 Assert.Equal("30", (string)api.Batches("References").Last().Single()["Code"]);
                 Assert.Equal("30", (string)api.Batches("Phases").Last().Single()["Code"]);
+                Assert.Equal(new DateTime(2026, 1, 3, 10, 0, 0), ws.Reload().Input[0].LastModified);
             }
         }
 
@@ -475,14 +477,22 @@ public class ProductionScript
                 var manager = new SyncManager();
                 try
                 {
-                    Assert.True(manager.Start());
-                    Paths.WaitFor(() => TestLog.Messages.Contains("e-connect websocket connected"));
-                    Paths.WaitFor(() => api.PostEvent("{\"Type\":\"DEVCHANGE\",\"code\":\"d1\",\"name\":\"Dev 1\",\"active\":1,\"statusPiece\":2}") >= 1);
-                    Paths.WaitFor(() => TestLog.Messages.Contains("e-connect websocket device d1 - Dev 1 - PROD"));
+                    // A start after Stop works the same, with each handler attached once.
+                    for (var start = 0; start < 2; start++)
+                    {
+                        TestLog.Clear();
+                        File.Delete(result);
+                        Assert.True(manager.Start());
+                        Paths.WaitFor(() => TestLog.Messages.Contains("e-connect websocket connected"));
+                        Paths.WaitFor(() => api.PostEvent("{\"Type\":\"DEVCHANGE\",\"code\":\"d1\",\"name\":\"Dev 1\",\"active\":1,\"statusPiece\":2}") >= 1);
+                        Paths.WaitFor(() => TestLog.Messages.Contains("e-connect websocket device d1 - Dev 1 - PROD"));
 
-                    Assert.NotEqual(0, api.PostEvent("{\"Type\":10,\"machineId\":\"m1\",\"deviceId\":\"d1\",\"isStart\":1,\"isProduction\":1}"));
-                    Paths.WaitFor(() => File.Exists(result), 60);
-                    Paths.WaitFor(() => File.ReadAllText(result) == "m1 1 " + Path.Combine(ws.Dir, "out"));
+                        Assert.NotEqual(0, api.PostEvent("{\"Type\":10,\"machineId\":\"m1\",\"deviceId\":\"d1\",\"isStart\":1,\"isProduction\":1}"));
+                        Paths.WaitFor(() => File.Exists(result), 60);
+                        Paths.WaitFor(() => File.ReadAllText(result) == "m1 1 " + Path.Combine(ws.Dir, "out"));
+                        Assert.Single(TestLog.Messages, "e-connect websocket device d1 - Dev 1 - PROD");
+                        manager.Stop();
+                    }
                 }
                 finally
                 {

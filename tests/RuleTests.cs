@@ -108,6 +108,13 @@ namespace econnect.sync.tests
                     $"FAB;M;WO;10;{end.AddHours(-1):dd/MM/yyyy HH:mm};{end:dd/MM/yyyy HH:mm};5", "OPE;", "DEF;PNOK;" + 1.25.ToString("0.######")
                 }, File.ReadAllLines(file).Select(l => l.TrimStart('\uFEFF')));
                 Assert.Single(Directory.GetFiles(ws.Dir, "*.txt"));
+
+                // A record whose file can't be written stops the batch before the next one.
+                Directory.CreateDirectory(Path.Combine(ws.Dir, "GP20260110120000001.txt"));
+                data.Add(new MachineGeneralProduction { StartDate = end.AddHours(1), EndDate = end.AddHours(2), IsProduction = true });
+                last = null;
+                Assert.True(connection.ExecuteOutput(SyncDataTypeOutput.GeneralProduction, data, ref last));
+                Assert.Null(last);
             }
         }
 

@@ -60,7 +60,13 @@ namespace econnect.sync {
             if (response.Content.Headers.ContentLength > 0) {
                 // Blocks on the read; the content is already buffered, so this returns at once.
                 var strResp = response.Content.ReadAsStringAsync ().Result;
-                var err = JsonConvert.DeserializeObject<ResponseError> (strResp);
+                // A body that is not JSON, such as an HTML error page, falls through to the
+                // reason phrase and status code.
+                ResponseError err = null;
+                try {
+                    err = JsonConvert.DeserializeObject<ResponseError> (strResp);
+                } catch (JsonException) {
+                }
                 if (err != null) {
                     return $"ConnectionError => {err.ErrorDescription} ({err.ErrorCode})";
                 }

@@ -31,8 +31,7 @@ namespace econnect.sync
         public abstract void SetInputProcessed(RowsGroupped groups, DateTime? newestLastModified);
 
         /// <summary>
-        /// The type is one value, not a combination: Machines (3) is its own type. An unknown type
-        /// returns false.
+        /// The type is one value, not a combination. An unknown type returns false.
         /// </summary>
         public bool ExecuteOutput(SyncDataTypeOutput outputType, IRemoteData remoteData, ref DateTime? lastDateTime)
         {

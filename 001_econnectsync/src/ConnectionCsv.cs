@@ -23,7 +23,8 @@ namespace econnect.sync
 
         /// <summary>
         /// Writes each production record that passes the filter to its own numbered file. Always
-        /// returns true; a failed file is reported through Delegate and the loop carries on.
+        /// returns true; a failed file is reported through Delegate and ends the loop, so that
+        /// record and the later ones are written on the next run.
         /// </summary>
         protected bool ExecuteOutputGeneralProductionGesin(RemoteDataGeneralProduction remoteData,
             ref DateTime? lastDateTime)
@@ -62,9 +63,10 @@ namespace econnect.sync
                 }
                 catch (Exception e)
                 {
-                    // The exception is reported and swallowed so one bad record does not stop the
-                    // rest of the batch.
+                    // The exception is reported, and the records from this one on wait for the
+                    // next run, so lastDateTime does not pass a record that was not written.
                     Delegate?.OnException(e, "Error writing file '" + tempFileName + "'");
+                    break;
                 }
             }
 
@@ -93,7 +95,7 @@ namespace econnect.sync
             };
             // No culture is passed, so the current culture applies: "/" in the date pattern
             // becomes the culture's date separator, and the quantity may use a comma decimal.
-            sw.WriteLine(string.Join(separador, line));
+            sw.WriteLine(string.Join(separador, line.Select(x => Clean(x, separador))));
 
             // The OPE line is always written. A null WorkerCode gives an empty field, because
             // string.Join writes null as empty.
@@ -102,7 +104,7 @@ namespace econnect.sync
                 "OPE", gp.WorkerCode
             };
             
-            sw.WriteLine(string.Join(separador, line));
+            sw.WriteLine(string.Join(separador, line.Select(x => Clean(x, separador))));
 
             //Calcular defectos
             double totalNg;
@@ -133,7 +135,7 @@ namespace econnect.sync
                     line.Add(Math.Round(totalNg, 6).ToString("0.######"));
                 }
 
-                sw.WriteLine(string.Join(separador, line));
+                sw.WriteLine(string.Join(separador, line.Select(x => Clean(x, separador))));
             }
 
             //Do not generate stop (PNI) if it rounds to zero
@@ -148,7 +150,7 @@ namespace econnect.sync
                     Math.Round(gp.StopsTime, 2).ToString("0.##")
                 };
 
-                sw.WriteLine(string.Join(separador, line));
+                sw.WriteLine(string.Join(separador, line.Select(x => Clean(x, separador))));
             }
 
         }

@@ -79,8 +79,9 @@ namespace econnect.sync
             using (DbCommand dbCommand = mConnection.CreateCommand())
             {
                 // MAX works on the text because every matching code has the same prefix and width,
-                // so text order equals numeric order.
-                dbCommand.CommandText = "SELECT MAX(REGISTRO) FROM [E_VALESH] WHERE REGISTRO LIKE '30F%'";
+                // so text order equals numeric order. The table the export writes to is read too,
+                // so the codes of earlier runs are seen.
+                dbCommand.CommandText = "SELECT MAX(REGISTRO) FROM (SELECT REGISTRO FROM [E_VALESP] UNION ALL SELECT REGISTRO FROM [E_VALESH]) R WHERE REGISTRO LIKE '30F%'";
                 using (DbDataReader dr = dbCommand.ExecuteReader())
                 {
                     if (dr.Read())
@@ -111,7 +112,7 @@ namespace econnect.sync
             // Longer values without a leading "00" pass through unchanged.
             if (workOrder.Length > 7 && workOrder.StartsWith("00"))
             {
-                workOrder = workOrder.Substring(1, 7);
+                workOrder = workOrder.Substring(1);
             }
             else
             {

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace econnect.sync
 {
@@ -108,12 +109,11 @@ namespace econnect.sync
             {
                 if (withTime)
                 {
-                    // The ':' in this custom format takes the current culture's time separator.
-                    Add(name, val.Value.ToString("yyyy-MM-ddTHH:mm:ss.fff"));
+                    Add(name, val.Value.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture));
                 }
                 else
                 {
-                    Add(name, val.Value.ToString("yyyy-MM-dd"));
+                    Add(name, val.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                 }
             }
             else

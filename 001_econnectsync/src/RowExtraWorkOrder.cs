@@ -150,8 +150,9 @@ namespace econnect.sync
             };
             // The optional times and ExternalCode are appended only when set, so a missing value
             // does not shift the hash. Adding one, such as PreparationTime going from null to 1.5,
-            // does change it.
-            if (PreparationTime.HasValue)
+            // does change it. A ProductionTime keeps the PreparationTime's place, even empty, so a
+            // value moved from one time to the other changes the hash too.
+            if (PreparationTime.HasValue || ProductionTime.HasValue)
             {
                 list.Add(Globals.FloatToString(PreparationTime));
             }

@@ -22,7 +22,11 @@ namespace econnect.sync
         /// </summary>
         public void Execute()
         {
-            if (_helper.Config?.Data == null) return;
+            if (_helper.Config?.Data == null)
+            {
+                _helper.Dispose();
+                return;
+            }
 
             try
             {

@@ -161,11 +161,10 @@ namespace econnect.sync
                     return false;
                 }
 
-                // FileDetected requires every input source to be a folder source.
-                // inputDataSourceIds is non-null here, because HasInput or HasOutput held and this
-                // path only matters with input.
+                // FileDetected requires every input source to be a folder source. inputDataSourceIds
+                // is null when there is no input.
                 if (Data.Trigger.Type == SyncConfigTriggerType.FileDetected
-                    && Data.DataSources.Any(x => inputDataSourceIds.Contains(x.Id) && x.Type != DataSourceType.Files))
+                    && Data.DataSources.Any(x => inputDataSourceIds != null && inputDataSourceIds.Contains(x.Id) && x.Type != DataSourceType.Files))
                 {
                     Data = null;
                     _delegate.OnError("FileDetected trigger cannot be used with Input DataSources of type other than Files");
@@ -179,6 +178,7 @@ namespace econnect.sync
             }
             catch (Exception e)
             {
+                Data = null;
                 _delegate?.OnException(e, null);
                 return false;
             }

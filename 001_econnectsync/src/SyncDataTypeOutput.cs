@@ -5,9 +5,6 @@ namespace econnect.sync
     {
         GeneralProduction = 1,
         Users = 1 << 1,
-        /// <summary>
-        /// Machines has value 3, the same as GeneralProduction | Users.
-        /// </summary>
-        Machines = 3,
+        Machines = 1 << 2,
     }
 }

@@ -77,8 +77,9 @@ namespace econnect.sync
                         _helper.Delegate.OnError("Invalid row data detected => " + Newtonsoft.Json.JsonConvert.SerializeObject(o.Row));
                     }
                 }
-                // Sends the remainder smaller than a full batch; skipped when nothing is queued.
-                if (cantidad > 0 && !ProcessInputBatch(item, request, updateItemLastExecuted, o, processedRows, currentProcessing, ref cantidad, ref newestLastModified))
+                // Sends the remainder smaller than a full batch; skipped when nothing is queued. Its
+                // time comes from the last queued row, not from the last row scanned.
+                if (cantidad > 0 && !ProcessInputBatch(item, request, updateItemLastExecuted, CreateSyncProcessorObject(currentProcessing.Last()), processedRows, currentProcessing, ref cantidad, ref newestLastModified))
                 {
                     return false;
                 }

@@ -89,11 +89,11 @@ namespace econnect.sync
                 // Handlers are attached before connecting so the first connection event is not
                 // missed.
                 _websocketclient.Connect();
-                //populate script config
+                //populate script config, anew on each start
+                _scriptConfigData.Clear();
                 foreach (var ds in Config.Data.DataSources)
                 {
-                    // Add throws on a duplicate data-source id, which aborts Start after the
-                    // trigger is already running.
+                    // Load has refused duplicate data-source ids.
                     _scriptConfigData.Add(ds.Id, ds.Source);
                 }
             }
@@ -106,10 +106,14 @@ namespace econnect.sync
                 _trigger.Stop();
                 _trigger = null;
             }
-            // The websocket was connected by Start when a user name was set.
+            // The websocket was connected by Start when a user name was set. Its handlers are
+            // detached, so that the next Start attaches them once.
             if (!String.IsNullOrWhiteSpace(_websocketclient.UserName))
             {
                 _websocketclient.Disconnect();
+                _websocketclient.OnConnectionChanged -= _websocketclient_OnConnectionChanged;
+                _websocketclient.ChangedMachineStatus -= _websocketclient_ChangedMachineStatus;
+                _websocketclient.ProductionStatusChanged -= _websocketclient_ProductionStatusChanged;
             }
         }
 
