@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Net.Mail;
 using System.Net;
 using Raldanor.ELicencesWebService;
@@ -229,11 +230,11 @@ namespace Raldanor.Common
             }
         };
         /// <summary>
-        /// Shared across threads without a lock; concurrent first calls for the same product can
-        /// race on Add.
+        /// Shared across threads; GetLog, its only user, runs on one thread at a time.
         /// </summary>
         private static Dictionary<string, LogData> _logs = new Dictionary<string, LogData>();
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static LogBase GetLog(string productFolderName)
         {
             LogData log_data;
@@ -304,9 +305,12 @@ namespace Raldanor.Common
         public static bool SendEmail(string host, int port, string username, string password, string subject, string body, string to, MailAddress from,
                                      string attachments, bool enableSsl, bool throwException)
         {
+            // Disposed in the finally, with the attachments' files, whether the send works or not.
+            MailMessage email = null;
+            SmtpClient smtp = null;
             try
             {
-                MailMessage email = new MailMessage();
+                email = new MailMessage();
                 email.Subject = subject;
                 email.Body = body;
                 // The body is treated as HTML when it contains "<html", "<body" or "<br"; only
@@ -322,11 +326,11 @@ namespace Raldanor.Common
                 email.From = from;
 
                 // Commas and semicolons both separate recipients; an empty entry, e.g. from a
-                // trailing ";", makes MailAddress throw.
+                // trailing ";", is skipped.
                 to = to.Replace(',', ';'); // sustituímos las comas por puntos y comas
                 if (to.IndexOf(';') >= 0)
                 {
-                    string[] tos = to.Split(';');
+                    string[] tos = to.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
                     foreach (string to_aux in tos)
                     {
@@ -348,7 +352,7 @@ namespace Raldanor.Common
                     }
                 }
 
-                SmtpClient smtp = new SmtpClient();
+                smtp = new SmtpClient();
                 smtp.Host = host;
                 smtp.Port = port;
                 smtp.EnableSsl = enableSsl;
@@ -369,6 +373,11 @@ namespace Raldanor.Common
                     throw ex;
                 else
                     return false;
+            }
+            finally
+            {
+                email?.Dispose();
+                smtp?.Dispose();
             }
         }
 

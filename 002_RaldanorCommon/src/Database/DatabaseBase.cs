@@ -423,7 +423,9 @@ namespace Raldanor.Common.Database
                         }
                         else
                         {
-                            value = reader.GetInt16(0);
+                            // Other types, such as double, float or short, are converted from
+                            // the boxed value so fractions are kept.
+                            value = Convert.ToDecimal(reader.GetValue(0));
                         }
                     }
                 }

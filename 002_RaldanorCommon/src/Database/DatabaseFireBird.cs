@@ -23,8 +23,7 @@ namespace Raldanor.Common.Database
         #region constructors
         public DatabaseFireBird(string host, string user, string password, string name)
         {
-            // 3050 is the default port, but _port is never written into the connection string
-            // below.
+            // 3050 is the default port.
             PrivateContructor(host, 3050, user, password, name);
         }
 
@@ -82,10 +81,9 @@ namespace Raldanor.Common.Database
             {
                 return _connectionString;
             }
-            // The port is not included, so the DataSource default is used. UTF8 is the connection
-            // charset.
-            return string.Format("User ID={0};Password={1};Database={2}; DataSource={3};Charset=UTF8;",
-                      _user, _password, _name, _host);
+            // UTF8 is the connection charset.
+            return string.Format("User ID={0};Password={1};Database={2}; DataSource={3};Port={4};Charset=UTF8;",
+                      _user, _password, _name, _host, _port);
         }
 
         public override void Open()
@@ -130,10 +128,10 @@ namespace Raldanor.Common.Database
         {
             FbCommand command = new FbCommand(commandText);
             FbTransaction trans = (FbTransaction)transaction;
-            // The passed transaction is replaced by a new one started on the connection, so the
-            // command never runs in the caller's transaction, and the new transaction is not
-            // returned to the caller to commit.
-            trans = _conn.BeginTransaction(); //hack, dont remove it
+            // A caller's transaction is used as given; without one, a new one is started on the
+            // connection, and it is not returned to the caller to commit.
+            if (trans == null)
+                trans = _conn.BeginTransaction(); //hack, dont remove it
             command.Connection = _conn;
             command.Transaction = trans;
             return command;

@@ -70,9 +70,8 @@ namespace Raldanor.Common.Database
             {
                 return _connectionString;
             }
-            // The port is not included, so the server default is used. Pooling is off, so every
-            // Open makes a new physical connection.
-            return String.Format("Database={0};Server={1};User ID={2};Password={3};Connect Timeout=30;Pooling=false;Protocol=socket;", _name, _host, _user, _password);
+            // Pooling is off, so every Open makes a new physical connection.
+            return String.Format("Database={0};Server={1};Port={4};User ID={2};Password={3};Connect Timeout=30;Pooling=false;Protocol=socket;", _name, _host, _user, _password, _port);
         }
 
         public override void Open()
@@ -117,10 +116,10 @@ namespace Raldanor.Common.Database
         {
             MySqlCommand command = new MySqlCommand(commandText);
             MySqlTransaction trans = (MySqlTransaction)transaction;
-            // As in the Firebird wrapper, the caller's transaction is discarded and a fresh one
-            // begins. MySQL allows one open transaction per connection, so this throws if one is
-            // already active.
-            trans = _conn.BeginTransaction(); //hack, dont remove it
+            // As in the Firebird wrapper, a caller's transaction is used as given, and only a
+            // call without one begins a fresh one.
+            if (trans == null)
+                trans = _conn.BeginTransaction(); //hack, dont remove it
             command.Connection = _conn;
             command.Transaction = trans;
             return command;

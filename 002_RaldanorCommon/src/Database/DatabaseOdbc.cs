@@ -80,8 +80,8 @@ namespace Raldanor.Common.Database
 
         public override IDbCommand CreateCommand(string commandText, IDbTransaction transaction)
         {
-            // Unlike the Firebird and MySQL wrappers, this uses the caller's transaction as given.
-            // A transaction of another type throws InvalidCastException.
+            // Uses the caller's transaction as given, and none when there is none. A transaction
+            // of another type throws InvalidCastException.
             return new OdbcCommand(commandText, _conn, (OdbcTransaction)transaction);
         }
 

@@ -18,15 +18,22 @@ namespace Raldanor.Common.Database
         /// </summary>
         public static object locker = new object();
         private SQLiteCommand _command;
+        private bool _locked;
 
         private void Lock()
         {
             Monitor.Enter(ECommand.locker);
+            _locked = true;
         }
 
         private void UnLock()
         {
-            Monitor.Exit(ECommand.locker);
+            // A failed execute releases the lock early; the later Dispose must not exit again.
+            if (_locked)
+            {
+                _locked = false;
+                Monitor.Exit(ECommand.locker);
+            }
         }
 
         public ECommand(SQLiteConnection connection)
@@ -115,9 +122,8 @@ namespace Raldanor.Common.Database
             }
             catch
             {
-                // A failed execute releases the lock here, and a later Dispose calls Exit again; a
-                // second Exit on a lock the thread no longer holds throws
-                // SynchronizationLockException.
+                // A failed execute releases the lock here; UnLock makes the later Dispose skip
+                // the second Exit.
                 UnLock();
                 throw;
             }
@@ -333,14 +339,13 @@ namespace Raldanor.Common.Database
                 }
             }
 
-            // This query returns names, and GetInt32 on a text column fails for any temp table, so
-            // the check can only succeed when there are no temp tables.
+            // This query returns names, so any row means a temp table exists.
             sql = "SELECT name FROM sqlite_temp_master WHERE type='table' ORDER BY name";
             using (IDbCommand command = CreateCommand(sql))
             {
                 using (IDataReader reader = command.ExecuteReader())
                 {
-                    if (reader.Read() && reader.GetInt32(0) > 0)
+                    if (reader.Read())
                     {
                         return false;
                     }

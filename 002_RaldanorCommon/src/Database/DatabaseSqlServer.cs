@@ -234,21 +234,22 @@ namespace Raldanor.Common.Database
             // An empty where updates the column in every row of the table.
             if (where != string.Empty)
                 sql += " where " + where;
-            SqlCommand cmd = new SqlCommand(sql, _conn);
-            cmd.Parameters.Add("@field_value", SqlDbType.Image);
+            using (SqlCommand cmd = new SqlCommand(sql, _conn))
+            {
+                cmd.Parameters.Add("@field_value", SqlDbType.Image);
 
-            // convertimos el stream en un array de bytes
-            byte[] data = new byte[stream.Length];
-            // Reads from the stream's current position, so the caller must rewind it first or the
-            // bytes read will be short.
-            stream.Read(data, 0, data.Length);
+                // convertimos el stream en un array de bytes
+                byte[] data = new byte[stream.Length];
+                // Reads from the stream's current position, so the caller must rewind it first or
+                // the bytes read will be short.
+                stream.Read(data, 0, data.Length);
 
-            // añadimos los valores de los campos
-            cmd.Parameters["@field_value"].Value = data;
+                // añadimos los valores de los campos
+                cmd.Parameters["@field_value"].Value = data;
 
-            // y ejecutamos la escritura
-            cmd.ExecuteNonQuery();
-            cmd.Dispose();
+                // y ejecutamos la escritura
+                cmd.ExecuteNonQuery();
+            }
         }
     }
 }

@@ -52,12 +52,12 @@ namespace Raldanor.Common.Net
 		}
 
 		/// <summary>
-		/// Replaces double quotes with single quotes so the value can sit inside a double-quoted
-		/// attribute.
+		/// Escapes the value through Data.ValidateXmlString so it can sit inside an attribute or
+		/// element text; the XML reader decodes it back to the original.
 		/// </summary>
 		public static string ParseXmlValue(string value)
 		{
-			return value.Replace("\"", "'");
+			return Data.ValidateXmlString(value);
 		}
 
 		#region IXmlParser Members

@@ -69,13 +69,12 @@ namespace Raldanor.Common.Net
         }
 
         /// <summary>
-        /// Only this overload escapes on the way in, and GetXml escapes again through ParseXmlValue
-        /// when writing.
+        /// Keeps the value as given; GetXml escapes it through ParseXmlValue when writing.
         /// </summary>
         public Data(string name, string value)
         {
             _name = name;
-            _value = ValidateXmlString(value);
+            _value = value;
         }
 
         public Data(string name, Int16 value)

@@ -53,8 +53,9 @@ namespace Raldanor.Common.Net
         public void Stop()
         {
             // AcceptTcpClient blocks, so the loop would only see the flag after another client
-            // connected. Aborting the accept thread first ends that wait, and stopping the
-            // listener releases the port.
+            // connected. The abort lands only once that wait ends; stopping the listener ends it
+            // with an exception, which the accept thread takes as the end of the loop once the
+            // flag is set, and releases the port.
             _serverThread.Abort();
             _stopServer = true;
             _listener.Stop();
@@ -65,8 +66,21 @@ namespace Raldanor.Common.Net
         {
             while (!_stopServer)
             {
-                // Blocks until a client has connected to the server
-                TcpClient client = _listener.AcceptTcpClient();
+                TcpClient client;
+                try
+                {
+                    // Blocks until a client has connected to the server
+                    client = _listener.AcceptTcpClient();
+                }
+                catch (Exception)
+                {
+                    // Stop closes the listener, which makes a pending or later accept throw.
+                    if (_stopServer)
+                    {
+                        break;
+                    }
+                    throw;
+                }
 
                 try
                 {

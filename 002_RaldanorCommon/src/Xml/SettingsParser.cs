@@ -107,10 +107,10 @@ namespace Raldanor.Common.Xml
         /// <param name="assembly">Assembly to use when generating the name</param>
         public void CreateFileName(Assembly assembly)
         {
-            // Usuality returns "File:\\C:\\..."
+            // Usuality returns "file:///C:/..."
             string codeBase = assembly.GetName().CodeBase;
-            // Remove "File:\\"
-            codeBase = codeBase.Replace("file:\\", "");
+            // Turn the URI into a local path, e.g. "C:\..."
+            codeBase = new Uri(codeBase).LocalPath;
             // The suffix follows the whole CodeBase, including its extension. For example, a
             // CodeBase ending in App.dll gives App.dll.config.xml.
             _filename = codeBase + ".config.xml";
@@ -483,7 +483,17 @@ namespace Raldanor.Common.Xml
             // Load the file and find the root node
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.XmlResolver = null;
-            xmldoc.Load(xmlTxtReader);
+            try
+            {
+                xmldoc.Load(xmlTxtReader);
+            }
+            catch
+            {
+                // A malformed file is not left open and locked.
+                xmlTxtReader.Close();
+                reader.Close();
+                throw;
+            }
 
             // Handle all nodes
             HandleNodes(xmldoc.DocumentElement, fromNodeName);
@@ -599,10 +609,13 @@ namespace Raldanor.Common.Xml
             // commas.
             for (int count = 0; count < _settings.Count; count++)
             {
+                // A comment read from the file is kept under "#comment", which is no element name.
+                if (_settings.Keys[count].StartsWith("#"))
+                    continue;
                 writer.WriteStartElement(_settings.Keys[count]);
-                // Values are written unescaped, as XML markup. Reading uses InnerText, so a stored
-                // "a&amp;b" comes back as "a&b".
-                writer.WriteRaw(_settings[count]);
+                // Values are written escaped as text. Reading uses InnerText, so a stored "a&b"
+                // comes back as "a&b".
+                writer.WriteString(_settings[count]);
                 writer.WriteEndElement();
             }
 
