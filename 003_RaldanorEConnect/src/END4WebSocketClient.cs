@@ -133,6 +133,18 @@ namespace Raldanor.EConnect
         private StateMachine<State, Trigger> machine;
 
         /// <summary>
+        /// Held while the state machine is read or fired, so the timer, the socket's events and the
+        /// send tasks move it one at a time.
+        /// </summary>
+        private readonly object machineLock = new object();
+
+        /// <summary>
+        /// Set by Disconnect and cleared by Connect, so a timer tick already under way neither
+        /// reconnects nor turns the timer back on.
+        /// </summary>
+        private bool disconnectRequested;
+
+        /// <summary>
         /// Process message trigger configure for pass a MessageData parameters.
         /// </summary>
         private StateMachine<State, Trigger>.TriggerWithParameters<MessageData> processMessageTrigger;
@@ -209,11 +221,12 @@ namespace Raldanor.EConnect
             processMessageTrigger = machine.SetTriggerParameters<MessageData>(Trigger.ProcessMessage);
 
 
-            // Late ProcessMessage or Disconnected triggers from a socket already torn down are
-            // ignored here instead of throwing.
+            // Late Connected, ProcessMessage or Disconnected triggers from a socket already torn
+            // down are ignored here instead of throwing.
             machine.Configure(State.Disconnected)
                 .OnEntry(() => Disconnected())
                 .Permit(Trigger.Connect, State.Connecting)
+                .Ignore(Trigger.Connected)
                 .Ignore(Trigger.ProcessMessage)
                 .Ignore(Trigger.Disconnected);
 
@@ -255,35 +268,41 @@ namespace Raldanor.EConnect
         private void CheckConnectionTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             // The timer is disabled while the handler runs so a slow Fire does not overlap the
-            // next tick. The finally block turns it back on, even after the early returns.
+            // next tick. The finally block turns it back on, even after the early returns, unless
+            // Disconnect was called.
             try
             {
                 checkConnectionTimer.Enabled = false;
 
-                // Connecting is skipped so a second login does not start while one is in progress.
-                if (machine.State == State.Connecting || machine.State == State.Blocked)
-                    return;
-                if (machine.State == State.Disconnected)
+                lock (machineLock)
                 {
-                    // With a 1000 ms interval, a dropped link is retried about once per second.
-                    machine.Fire(Trigger.Connect);
-                    return;
-                }
-                if (machine.State == State.Idle)
-                {
-                    // No timeout check runs until the first ping after connecting.
-                    if (lastPingReceived == DateTime.MinValue)
+                    if (disconnectRequested)
                         return;
-                    if (DateTime.Now.Subtract(lastPingReceived).Seconds >= 20)
+                    // Connecting is skipped so a second login does not start while one is in progress.
+                    if (machine.State == State.Connecting || machine.State == State.Blocked)
+                        return;
+                    if (machine.State == State.Disconnected)
                     {
-                        machine.Fire(Trigger.Disconnected);
+                        // With a 1000 ms interval, a dropped link is retried about once per second.
+                        machine.Fire(Trigger.Connect);
+                        return;
+                    }
+                    if (machine.State == State.Idle)
+                    {
+                        // No timeout check runs until the first ping after connecting.
+                        if (lastPingReceived == DateTime.MinValue)
+                            return;
+                        if (DateTime.Now.Subtract(lastPingReceived).Seconds >= 20)
+                        {
+                            machine.Fire(Trigger.Disconnected);
+                        }
                     }
                 }
 
             }
             finally
             {
-                checkConnectionTimer.Enabled = true;
+                checkConnectionTimer.Enabled = !disconnectRequested;
 
             }
 
@@ -435,7 +454,7 @@ namespace Raldanor.EConnect
             // A socket that is not open ends the session so the timer can reconnect.
             if (clientWebSocket.State != WebSocketState.Open)
             {
-                machine.Fire(Trigger.Disconnected);
+                Fire(Trigger.Disconnected);
                 return;
             }
             try
@@ -444,7 +463,7 @@ namespace Raldanor.EConnect
             }
             catch (Exception)
             {
-                machine.Fire(Trigger.Disconnected);
+                Fire(Trigger.Disconnected);
             }
         }
 
@@ -488,12 +507,16 @@ namespace Raldanor.EConnect
             if (await AuthenticateWebsocketAsync() == false)
             {
                 NotifyConnectionChanged(ConnectionInfo.InvalidUser);
-                machine.Fire(Trigger.Disconnected);
+                Fire(Trigger.Disconnected);
                 return;
             }
-            // An already open socket is kept, and no new one is created.
+            // An already open socket is kept, and no new one is created; the state moves on as
+            // when a socket opens.
             if (clientWebSocket != null && clientWebSocket.State == WebSocketState.Open)
+            {
+                Fire(Trigger.Connected);
                 return;
+            }
             // The URL is read here each time, so SetBaseWebSocketUrl only affects later
             // connections.
             clientWebSocket = new WebSocket(ApiConstants.WebSocketURL);
@@ -529,7 +552,10 @@ namespace Raldanor.EConnect
                 var data = JsonConvert.DeserializeObject<BaseData>(message, jsonSettings);
                 // JSON errors, exceptions from event handlers and triggers not permitted in the
                 // current state all land in the empty catch, so the message is dropped.
-                machine.Fire(processMessageTrigger, new MessageData { Type = data.Type, Msg = message });
+                lock (machineLock)
+                {
+                    machine.Fire(processMessageTrigger, new MessageData { Type = data.Type, Msg = message });
+                }
             }
             catch (Exception)
             {
@@ -545,7 +571,7 @@ namespace Raldanor.EConnect
         {
             // Error and Closed can both arrive for one failure. The second Disconnected is ignored
             // once the state is Disconnected.
-            machine.Fire(Trigger.Disconnected);
+            Fire(Trigger.Disconnected);
         }
 
         /// <summary>
@@ -555,7 +581,7 @@ namespace Raldanor.EConnect
         /// <param name="e">The <see cref="EventArgs"/> instance containing the event data.</param>
         private void ClientWebSocket_Closed(object sender, EventArgs e)
         {
-            machine.Fire(Trigger.Disconnected);
+            Fire(Trigger.Disconnected);
         }
 
         /// <summary>
@@ -565,7 +591,19 @@ namespace Raldanor.EConnect
         /// <param name="e">The <see cref="EventArgs"/> instance containing the event data.</param>
         private void ClientWebSocket_Opened(object sender, EventArgs e)
         {
-            machine.Fire(Trigger.Connected);
+            Fire(Trigger.Connected);
+        }
+
+        /// <summary>
+        /// Fires a trigger under the lock of the state machine.
+        /// </summary>
+        /// <param name="trigger">The trigger to fire</param>
+        private void Fire(Trigger trigger)
+        {
+            lock (machineLock)
+            {
+                machine.Fire(trigger);
+            }
         }
 
         /// <summary>
@@ -575,7 +613,11 @@ namespace Raldanor.EConnect
         {
             // Connect is only permitted from Disconnected. A second call throws from the state
             // machine before another timer is made.
-            machine.Fire(Trigger.Connect);
+            lock (machineLock)
+            {
+                disconnectRequested = false;
+                machine.Fire(Trigger.Connect);
+            }
             checkConnectionTimer = new Timer(1000);
             checkConnectionTimer.Elapsed += CheckConnectionTimer_Elapsed;
             checkConnectionTimer.Enabled = true;
@@ -586,10 +628,15 @@ namespace Raldanor.EConnect
         /// </summary>
         public void Disconnect()
         {
-            // The timer is stopped first so it does not fire Connect again. Connect must have been
-            // called before, or the timer is null.
-            checkConnectionTimer.Enabled = false;
-            machine.Fire(Trigger.Disconnected);
+            // The timer is stopped first so it does not fire Connect again, and a tick already
+            // under way sees disconnectRequested. Connect must have been called before, or the
+            // timer is null.
+            lock (machineLock)
+            {
+                disconnectRequested = true;
+                checkConnectionTimer.Enabled = false;
+                machine.Fire(Trigger.Disconnected);
+            }
         }
 
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 
@@ -142,11 +143,11 @@ namespace Raldanor.EConnect
             {
                 if (withTime == true)
                 {
-                    Add(name, val.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                    Add(name, val.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
                 }
                 else
                 {
-                    Add(name, val.Value.ToString("yyyy-MM-dd"));
+                    Add(name, val.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                 }
 
             }
