@@ -163,8 +163,8 @@ namespace econnect.sync
 
                 // FileDetected requires every input source to be a folder source. inputDataSourceIds
                 // is null when there is no input.
-                if (Data.Trigger.Type == SyncConfigTriggerType.FileDetected
-                    && Data.DataSources.Any(x => inputDataSourceIds != null && inputDataSourceIds.Contains(x.Id) && x.Type != DataSourceType.Files))
+                if (Data.Trigger.Type == SyncConfigTriggerType.FileDetected && inputDataSourceIds != null
+                    && Data.DataSources.Any(x => inputDataSourceIds.Contains(x.Id) && x.Type != DataSourceType.Files))
                 {
                     Data = null;
                     _delegate.OnError("FileDetected trigger cannot be used with Input DataSources of type other than Files");
