@@ -192,8 +192,7 @@ namespace econnect.sync {
                 }
                 // Dates in the body use a compact basic form, for example 20240131T154500.123Z;
                 // the fraction and the zone are optional.
-                var ret = new Response<T> (JsonConvert.DeserializeObject<T> (strResponse, new JsonSerializerSettings { DateFormatString = "yyyyMMddTHHmmss.FFFFFFFK" }), response.StatusCode);
-                return ret;
+                return new Response<T> (JsonConvert.DeserializeObject<T> (strResponse, new JsonSerializerSettings { DateFormatString = "yyyyMMddTHHmmss.FFFFFFFK" }), response.StatusCode);
             } catch (TaskCanceledException ex) {
                 return new Response<T> (false, HttpStatusCode.RequestTimeout, CreateConnectionErrorMsg (ex));
             } catch (Exception e) {
@@ -218,8 +217,7 @@ namespace econnect.sync {
                 if (string.IsNullOrWhiteSpace (strResponse)) {
                     return new Response<BaseResponse> (false, HttpStatusCode.NoContent, CreateConnectionErrorMsg ());
                 }
-                var ret = new Response<BaseResponse> ((BaseResponse) null, response.StatusCode);
-                return ret;
+                return new Response<BaseResponse> (null, response.StatusCode);
             } catch (TaskCanceledException ex) {
                 return new Response<BaseResponse> (false, HttpStatusCode.RequestTimeout, CreateConnectionErrorMsg (ex));
             } catch (Exception e) {
@@ -245,11 +243,10 @@ namespace econnect.sync {
                 var strResponse = await response.Content.ReadAsStringAsync ();
                 if (string.IsNullOrWhiteSpace (strResponse)) {
                     // An empty success body is still a success, with a null result.
-                    return new Response<T> ((T) null, response.StatusCode);
+                    return new Response<T> (null, response.StatusCode);
                 }
 
-                var ret = new Response<T> (JsonConvert.DeserializeObject<T> (strResponse), response.StatusCode);
-                return ret;
+                return new Response<T> (JsonConvert.DeserializeObject<T> (strResponse), response.StatusCode);
             } catch (TaskCanceledException ex) {
                 return new Response<T> (false, HttpStatusCode.RequestTimeout, CreateConnectionErrorMsg (ex));
             } catch (Exception e) {
@@ -270,11 +267,10 @@ namespace econnect.sync {
 
                 var strResponse = await response.Content.ReadAsStringAsync ();
                 if (string.IsNullOrWhiteSpace (strResponse)) {
-                    return new Response<T> ((T) null, response.StatusCode);
+                    return new Response<T> (null, response.StatusCode);
                 }
 
-                var ret = new Response<T> (JsonConvert.DeserializeObject<T> (strResponse), response.StatusCode);
-                return ret;
+                return new Response<T> (JsonConvert.DeserializeObject<T> (strResponse), response.StatusCode);
             } catch (TaskCanceledException ex) {
                 return new Response<T> (false, HttpStatusCode.RequestTimeout, CreateConnectionErrorMsg (ex));
             } catch (Exception e) {
@@ -297,10 +293,9 @@ namespace econnect.sync {
 
                 var strResponse = await response.Content.ReadAsStringAsync ();
                 if (string.IsNullOrWhiteSpace (strResponse)) {
-                    return new Response<T> ((T) null, response.StatusCode);
+                    return new Response<T> (null, response.StatusCode);
                 }
-                var ret = new Response<T> (JsonConvert.DeserializeObject<T> (strResponse), response.StatusCode);
-                return ret;
+                return new Response<T> (JsonConvert.DeserializeObject<T> (strResponse), response.StatusCode);
             } catch (TaskCanceledException ex) {
                 return new Response<T> (false, HttpStatusCode.RequestTimeout, CreateConnectionErrorMsg (ex));
             } catch (Exception e) {
@@ -320,8 +315,7 @@ namespace econnect.sync {
             requestBuilder.Add ("refresh_token", refreshToken);
             requestBuilder.Add ("client_id", clientId);
             requestBuilder.Add ("client_secret", "secret");
-            var ret = await DoPost<RefreshTokenData> (OAuthConstants.AccessTokenUrl, requestBuilder, false);
-            return ret;
+            return await DoPost<RefreshTokenData> (OAuthConstants.AccessTokenUrl, requestBuilder, false);
         }
         /// <summary>
         /// Sube las referencias del ERP.
@@ -330,8 +324,7 @@ namespace econnect.sync {
         /// <returns></returns>
         public async Task<Response<BaseResponse>> SaveReferences (ReferencesRequest request) {
             RequestBuilder requestBuilder = CreateRequestBuilder (true, request);
-            var ret = await DoPost<BaseResponse> (ApiConstants.PathBatchReferences, requestBuilder);
-            return ret;
+            return await DoPost<BaseResponse> (ApiConstants.PathBatchReferences, requestBuilder);
         }
         /// <summary>
         /// Sube las fases del ERP.
@@ -340,8 +333,7 @@ namespace econnect.sync {
         /// <returns></returns>
         public async Task<Response<BaseResponse>> SavePhases (PhasesRequest request) {
             RequestBuilder requestBuilder = CreateRequestBuilder (true, request);
-            var ret = await DoPost<BaseResponse> (ApiConstants.PathBatchPhases, requestBuilder);
-            return ret;
+            return await DoPost<BaseResponse> (ApiConstants.PathBatchPhases, requestBuilder);
         }
         /// <summary>
         /// Sube los artículos auxiliares del ERP.
@@ -350,8 +342,7 @@ namespace econnect.sync {
         /// <returns></returns>
         public async Task<Response<BaseResponse>> SavePhaseReferences (PhaseReferencesRequest request) {
             RequestBuilder requestBuilder = CreateRequestBuilder (true, request);
-            var ret = await DoPost<BaseResponse> (ApiConstants.PathBatchPhaseReferences, requestBuilder);
-            return ret;
+            return await DoPost<BaseResponse> (ApiConstants.PathBatchPhaseReferences, requestBuilder);
         }
         /// <summary>
         /// Sube el consumo extra del ERP.
@@ -360,8 +351,7 @@ namespace econnect.sync {
         /// <returns></returns>
         public async Task<Response<BaseResponse>> SaveComponents (ComponentsRequest request) {
             RequestBuilder requestBuilder = CreateRequestBuilder (true, request);
-            var ret = await DoPost<BaseResponse> (ApiConstants.PathBatchComponents, requestBuilder);
-            return ret;
+            return await DoPost<BaseResponse> (ApiConstants.PathBatchComponents, requestBuilder);
         }
         /// <summary>
         /// Sube las órdenes de trabajo del ERP.
@@ -370,8 +360,7 @@ namespace econnect.sync {
         /// <returns></returns>
         public async Task<Response<BaseResponse>> SaveWorkOrders (WorkOrdersRequest request) {
             RequestBuilder requestBuilder = CreateRequestBuilder (true, request);
-            var ret = await DoPost<BaseResponse> (ApiConstants.PathBatchWorkOrders, requestBuilder);
-            return ret;
+            return await DoPost<BaseResponse> (ApiConstants.PathBatchWorkOrders, requestBuilder);
         }
         /// <summary>
         /// Sube la información de los empleados del ERP.
@@ -380,8 +369,7 @@ namespace econnect.sync {
         /// <returns></returns>
         public async Task<Response<BaseResponse>> SaveWorkers (WorkersRequest request) {
             RequestBuilder requestBuilder = CreateRequestBuilder (true, request);
-            var ret = await DoPost<BaseResponse> (ApiConstants.PathBatchWorkers, requestBuilder);
-            return ret;
+            return await DoPost<BaseResponse> (ApiConstants.PathBatchWorkers, requestBuilder);
         }
         /// <summary>
         /// Sube los registros de fichajes del ERP.
@@ -390,8 +378,7 @@ namespace econnect.sync {
         /// <returns></returns>
         public async Task<Response<BaseResponse>> SaveWorkOrderWorkers (WorkOrderWorkersRequest request) {
             RequestBuilder requestBuilder = CreateRequestBuilder (true, request);
-            var ret = await DoPost<BaseResponse> (ApiConstants.PathBatchWorkOrderWorkers, requestBuilder);
-            return ret;
+            return await DoPost<BaseResponse> (ApiConstants.PathBatchWorkOrderWorkers, requestBuilder);
         }
         /// <summary>
         /// Sube los tiempos de ciclo del ERP.
@@ -400,8 +387,7 @@ namespace econnect.sync {
         /// <returns></returns>
         public async Task<Response<BaseResponse>> SaveCycleTimes (CycleTimesRequest request) {
             RequestBuilder requestBuilder = CreateRequestBuilder (true, request);
-            var ret = await DoPost<BaseResponse> (ApiConstants.PathBatchCycleTimes, requestBuilder);
-            return ret;
+            return await DoPost<BaseResponse> (ApiConstants.PathBatchCycleTimes, requestBuilder);
         }
         /// <summary>
         /// Descarga la producción general.
@@ -418,8 +404,7 @@ namespace econnect.sync {
             requestBuilder.Add ("OrderCol", "endDate");
             requestBuilder.Add ("OrderDir", "asc");
             requestBuilder.Add ("Limit", (ushort) 50);
-            var ret = await DoGet<ResponseListData<MachineGeneralProduction>> (ApiConstants.PathMachineProductionGeneral, requestBuilder);
-            return ret;
+            return await DoGet<ResponseListData<MachineGeneralProduction>> (ApiConstants.PathMachineProductionGeneral, requestBuilder);
         }
         /// <summary>
         /// Descarga la producción general de tipo preparación.
@@ -433,8 +418,7 @@ namespace econnect.sync {
             requestBuilder.Add ("OrderCol", "endDate");
             requestBuilder.Add ("OrderDir", "asc");
             requestBuilder.Add ("Limit", (ushort) 50);
-            var ret = await DoGet<ResponseListData<MachineGeneralProduction>> (ApiConstants.PathMachineProductionGeneral, requestBuilder);
-            return ret;
+            return await DoGet<ResponseListData<MachineGeneralProduction>> (ApiConstants.PathMachineProductionGeneral, requestBuilder);
         }
         /// <summary>
         /// Descarga las paradas.
@@ -454,8 +438,7 @@ namespace econnect.sync {
             requestBuilder.Add ("OrderDir", "asc");
             // The large limit is meant to fetch the whole date range in one page.
             requestBuilder.Add ("Limit", 100000ul);
-            var ret = await DoGet<ResponseListData<MachineStop>> (ApiConstants.PathMachineStops, requestBuilder);
-            return ret;
+            return await DoGet<ResponseListData<MachineStop>> (ApiConstants.PathMachineStops, requestBuilder);
         }
         /// <summary>
         /// Descarga los usuarios.
@@ -472,8 +455,7 @@ namespace econnect.sync {
             if (lastModified.HasValue) {
                 requestBuilder.Add ("UpdatedFrom", lastModified, true);
             }
-            var ret = await DoGet<ResponseListData<User>> (ApiConstants.PathUser, requestBuilder);
-            return ret;
+            return await DoGet<ResponseListData<User>> (ApiConstants.PathUser, requestBuilder);
         }
         /// <summary>
         /// Descarga las máquinas.
@@ -486,8 +468,7 @@ namespace econnect.sync {
             if (lastModified.HasValue) {
                 requestBuilder.Add ("UpdatedFrom", lastModified, true);
             }
-            var ret = await DoGet<ResponseListData<Machine>> (ApiConstants.PathMachinev2, requestBuilder);
-            return ret;
+            return await DoGet<ResponseListData<Machine>> (ApiConstants.PathMachinev2, requestBuilder);
         }
     }
 

@@ -48,10 +48,10 @@ namespace econnect.sync {
             o.PictureFile = o.PictureFile?.Trim();
             if (!string.IsNullOrWhiteSpace(o.PictureFile)) {
                 if (System.IO.File.Exists(o.PictureFile)) {
-                    var a = System.IO.Path.GetExtension(o.PictureFile).ToLower();
+                    var extension = System.IO.Path.GetExtension(o.PictureFile).ToLower();
                     // The extension check is case-insensitive because of ToLower; ".pro" is
                     // accepted together with the usual image types.
-                    if (a == ".jpg" || a == ".jpeg" || a == ".png" || a == ".gif" || a == ".pro") {
+                    if (extension == ".jpg" || extension == ".jpeg" || extension == ".png" || extension == ".gif" || extension == ".pro") {
                         // The file is converted to JPEG and sent as base64, which is why the file
                         // name gets a .jpg extension below; the 1000 and 90 are passed through to
                         // the converter.
@@ -61,7 +61,7 @@ namespace econnect.sync {
                     } else {
                         // After a bad extension or a missing file, Picture stays null; the row is
                         // still sent, with no picture and no fallback to o.Picture.
-                        del?.OnError($"Invalid picture extension => {a}");
+                        del?.OnError($"Invalid picture extension => {extension}");
                     }
                 } else {
                     del?.OnError($"Picture file not found => {o.PictureFile}");
@@ -184,13 +184,13 @@ namespace econnect.sync {
             // no file the row's own picture is sent.
             if (!string.IsNullOrWhiteSpace(o.PictureFile)) {
                 if (System.IO.File.Exists(o.PictureFile)) {
-                    var a = System.IO.Path.GetExtension(o.PictureFile).ToLower();
-                    if (a == ".jpg" || a == ".jpeg" || a == ".png" || a == ".gif" || a == ".pro") {
+                    var extension = System.IO.Path.GetExtension(o.PictureFile).ToLower();
+                    if (extension == ".jpg" || extension == ".jpeg" || extension == ".png" || extension == ".gif" || extension == ".pro") {
                         Picture = Globals.PictureToJpgBase64 (o.PictureFile, del, 1000, 90L);
                         PictureFileName = System.IO.Path.GetFileName(System.IO.Path.ChangeExtension(o.PictureFile, ".jpg"));
                         return;
                     } else {
-                        del?.OnError($"Invalid picture extension => {a}");
+                        del?.OnError($"Invalid picture extension => {extension}");
                     }
                 } else {
                     del?.OnError($"Picture file not found => {o.PictureFile}");

@@ -57,8 +57,7 @@ namespace econnect.sync
                 {
                     if (dr.Read())
                     {
-                        DateTime output = dr.GetDateTime(0);
-                        return output;
+                        return dr.GetDateTime(0);
                     }
                 }
             }

@@ -26,8 +26,7 @@ namespace econnect.sync
             using (var sr = new StreamReader(fileStream))
             {
                 // An empty file deserializes to null, which is returned as is.
-                var rows = JsonConvert.DeserializeObject<Rows>(sr.ReadToEnd());
-                return rows;
+                return JsonConvert.DeserializeObject<Rows>(sr.ReadToEnd());
             }
         }
 

@@ -115,8 +115,8 @@ namespace econnect.sync
                 request.Clear();
                 batchCount = 0;
                 // Skips rows already recorded so a row sent twice appears in processedRows once.
-                var enroll = processingRows.Where(x => !processedRows.Contains(x)).ToList();
-                processedRows.AddRange(enroll);
+                var newRows = processingRows.Where(x => !processedRows.Contains(x)).ToList();
+                processedRows.AddRange(newRows);
                 processingRows.Clear();
                 return true;
             }

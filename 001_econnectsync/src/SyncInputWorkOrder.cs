@@ -37,7 +37,7 @@ namespace econnect.sync
         protected override bool ProcessExtraInputBatch(ISyncProcessor processor, SyncItemInput item, WorkOrdersRequest request, Rows rows, Rows processedRows, ref int batchCount)
         {
             Rows missing = null;
-            IList<int> enroll = null;
+            IList<int> workOrderIds = null;
             if (rows.Count > 0)
             {
                 var first = new RowExtraWorkOrder(rows[0]);
@@ -45,7 +45,7 @@ namespace econnect.sync
                 // is skipped entirely.
                 if (!first.Status.HasValue)
                 {
-                    enroll = rows.Select(x => new RowExtraWorkOrder(x).UniqueId).ToList();
+                    workOrderIds = rows.Select(x => new RowExtraWorkOrder(x).UniqueId).ToList();
                 }
                 else
                 {
@@ -57,39 +57,39 @@ namespace econnect.sync
             {
                 // With no rows, an empty list is used, so every stored open work order can count
                 // as missing.
-                enroll = new List<int>();
+                workOrderIds = new List<int>();
             }
-            missing = processor.LocalStore.GetMissingWorkOrders(enroll);
+            missing = processor.LocalStore.GetMissingWorkOrders(workOrderIds);
             if (missing != null && missing.Count > 0)
             {
                 // Missing work orders are sent as their stored row with Status forced to 1.
-                var es = missing.Select(x => new WorkOrderRequest(new RowExtraWorkOrder(x) { Status = 1 })).ToList();
-                request.AddRange(es);
-                DateTime? nuls=null;
-                Rows miss = new Rows(missing);
+                var missingRequests = missing.Select(x => new WorkOrderRequest(new RowExtraWorkOrder(x) { Status = 1 })).ToList();
+                request.AddRange(missingRequests);
+                DateTime? ignoredLastModified = null;
+                Rows missingRows = new Rows(missing);
                 // A null lastObject and false keep this batch from changing LastModified.
-                if (!ProcessInputBatch(item, request, false, null, processedRows, miss, ref batchCount, ref nuls))
+                if (!ProcessInputBatch(item, request, false, null, processedRows, missingRows, ref batchCount, ref ignoredLastModified))
                 {
                     return false;
                 }
             }
-            RowExtraWorkOrder woe = new RowExtraWorkOrder(null);
+            RowExtraWorkOrder workOrder = new RowExtraWorkOrder(null);
             // Open entries are deleted only after the missing batch was accepted; on failure the
             // method returned earlier, so they are kept for the next pass.
             foreach (var x in missing)
             {
-                woe.Row = x;
-                processor.LocalStore.DeleteOpenWorkOrder(woe.UniqueId);
-                _helper.Delegate.OnDebug("DeleteOpenWorkOrder => "+woe.UniqueId);
+                workOrder.Row = x;
+                processor.LocalStore.DeleteOpenWorkOrder(workOrder.UniqueId);
+                _helper.Delegate.OnDebug("DeleteOpenWorkOrder => "+workOrder.UniqueId);
             }
             foreach (var x in rows)
             {
-                woe.Row = x;
+                workOrder.Row = x;
                 // Only rows changed since LastModified are stored as open.
-                if(processor.HasChanged(woe, item.LastModified))
+                if(processor.HasChanged(workOrder, item.LastModified))
                 {
-                    processor.LocalStore.SaveOpenWorkOrder(woe.UniqueId,x);
-                    _helper.Delegate.OnDebug("SaveOpenWorkOrder => " + woe.UniqueId + " | "+Newtonsoft.Json.JsonConvert.SerializeObject(x));
+                    processor.LocalStore.SaveOpenWorkOrder(workOrder.UniqueId,x);
+                    _helper.Delegate.OnDebug("SaveOpenWorkOrder => " + workOrder.UniqueId + " | "+Newtonsoft.Json.JsonConvert.SerializeObject(x));
                 }
             }
             return true;

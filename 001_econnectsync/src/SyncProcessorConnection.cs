@@ -50,7 +50,7 @@ namespace econnect.sync
             }
             // Passed as text in yyyy-MM-dd HH:mm:ss form. The query expression is expected to
             // reference the LastModified variable.
-            variables.Add(new FieldNameValue("LastModified", dtLastModified.ToString("yyyy-MM-dd HH:mm:ss")));
+            variables.Add(new FieldNameValue("LastModified", dtLastModified.ToString(Row.DateTimeFormat)));
 
             mConnection.SetVariables(variables.ToArray());
             return mConnection.ExecuteInput(expression);
