@@ -345,8 +345,8 @@ namespace Raldanor.Common
                 {
                     // Each entry is a file path opened when attached; a missing file fails the
                     // whole send.
-                    string[] _to = attachments.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (var item in _to)
+                    string[] attachmentFiles = attachments.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    foreach (var item in attachmentFiles)
                     {
                         email.Attachments.Add(new Attachment(item));
                     }

@@ -102,7 +102,7 @@ namespace Raldanor.Common.Database
 
         public override IDbCommand CreateCommand()
         {
-            return (IDbCommand)_conn.CreateCommand();
+            return _conn.CreateCommand();
         }
 
         public override IDbCommand CreateCommand(string commandText)

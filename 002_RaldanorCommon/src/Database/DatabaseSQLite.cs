@@ -243,8 +243,7 @@ namespace Raldanor.Common.Database
             _filename = filename;
             // Path.Combine returns filename unchanged when it is an absolute path.
             _dataSource = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), _filename);
-            bool exists = System.IO.File.Exists(_dataSource);
-            if (!exists)
+            if (!System.IO.File.Exists(_dataSource))
             {
                 SQLiteConnection.CreateFile(_dataSource);
             }

@@ -10,15 +10,15 @@ namespace Raldanor.Common.Xml
         private const string _clientKeyNodeName = "ClientKey";
         private const string _cronNodeName = "Cron";
         
-        private const string _bufferSize = "BufferSize";
-        private const string _keepLogDays = "KeepLogsDays";
+        private const string _bufferSizeNodeName = "BufferSize";
+        private const string _keepLogDaysNodeName = "KeepLogsDays";
 
         /// <summary>
         /// BufferSize also returns this value when the setting is missing or is not a valid
         /// integer.
         /// </summary>
         private const int DefaultBufferSize = Int32.MaxValue;
-        private const string DefaultCronNodeName = "0 0 2 ? * MON-FRI";
+        private const string DefaultCron = "0 0 2 ? * MON-FRI";
         /// <summary>
         /// KeepLogDays also returns this value when the setting is missing or is not a valid
         /// integer.
@@ -77,7 +77,7 @@ namespace Raldanor.Common.Xml
             // ClientKey is stored empty, so only the non-empty Cron value keeps IsEmpty false on
             // the next load.
             ClientKey = string.Empty;
-            Cron = DefaultCronNodeName;
+            Cron = DefaultCron;
             BufferSize = DefaultBufferSize;
             KeepLogDays = DefaultKeepLogDays;
             Save();
@@ -129,8 +129,8 @@ namespace Raldanor.Common.Xml
         {
             // Getters fall back to the defaults, and setters change memory only. Nothing reaches
             // disk until Save is called.
-            get { return _settings.GetInt(_bufferSize, DefaultBufferSize); }
-            set { _settings.PutInt(_bufferSize, value); }
+            get { return _settings.GetInt(_bufferSizeNodeName, DefaultBufferSize); }
+            set { _settings.PutInt(_bufferSizeNodeName, value); }
         }
 
         /// <summary>
@@ -138,8 +138,8 @@ namespace Raldanor.Common.Xml
         /// </summary>
         public int KeepLogDays
         {
-            get { return _settings.GetInt(_keepLogDays, DefaultKeepLogDays); }
-            set { _settings.PutInt(_keepLogDays, value); }
+            get { return _settings.GetInt(_keepLogDaysNodeName, DefaultKeepLogDays); }
+            set { _settings.PutInt(_keepLogDaysNodeName, value); }
         }
         #endregion PROPERTIES
     }
