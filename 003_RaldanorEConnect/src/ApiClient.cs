@@ -140,8 +140,7 @@ namespace Raldanor.EConnect
 
         private StringContent CreatePostRequest(RequestBuilder requestBuilder)
         {
-            StringContent content = new StringContent(requestBuilder.ToJsonString(), Encoding.UTF8, "application/json");
-            return content;
+            return new StringContent(requestBuilder.ToJsonString(), Encoding.UTF8, "application/json");
         }
 
         /// <summary>
