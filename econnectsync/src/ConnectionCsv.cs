@@ -39,18 +39,18 @@ namespace econnect.sync
                 if (!gp.IsProduction && gp.ReportedQuantity <= 0 && gp.ReportedCountNG <= 0) continue;
                 // Declared outside the try so the error message can name the file. It is still
                 // empty if the failure happens before the name is built.
-                var tempFileName = string.Empty;
+                var fileName = string.Empty;
 
                 try
                 {
                     // The base name is built from the whole batch, not from the record, so the
                     // counter suffix is what tells this run's files apart.
-                    var fileNameInProcess = GetGeneralProductionFilename(remoteData);
-                    tempFileName = fileNameInProcess + (++i).ToString("000") + ".txt";
+                    var baseFileName = GetGeneralProductionFilename(remoteData);
+                    fileName = baseFileName + (++i).ToString("000") + ".txt";
 
                     // FileMode.Create overwrites an existing file of the same name in mSource.
                     // Encoding.Default is the system ANSI code page.
-                    using (var fsm = new FileStream(Path.Combine(mSource, tempFileName),
+                    using (var fsm = new FileStream(Path.Combine(mSource, fileName),
                         FileMode.Create, FileAccess.ReadWrite, FileShare.Write))
                     using (var sw = new StreamWriter(fsm, System.Text.Encoding.Default))
                     {
@@ -65,7 +65,7 @@ namespace econnect.sync
                 {
                     // The exception is reported, and the records from this one on wait for the
                     // next run, so lastDateTime does not pass a record that was not written.
-                    Delegate?.OnException(e, "Error writing file '" + tempFileName + "'");
+                    Delegate?.OnException(e, "Error writing file '" + fileName + "'");
                     break;
                 }
             }
