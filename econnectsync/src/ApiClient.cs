@@ -403,7 +403,7 @@ namespace econnect.sync {
             requestBuilder.Add ("ShowPreparation", "false");
             requestBuilder.Add ("OrderCol", "endDate");
             requestBuilder.Add ("OrderDir", "asc");
-            requestBuilder.Add ("Limit", (ushort) 50);
+            requestBuilder.Add ("Limit", ApiConstants.GeneralProductionPageSize);
             return await DoGet<ResponseListData<MachineGeneralProduction>> (ApiConstants.PathMachineProductionGeneral, requestBuilder);
         }
         /// <summary>
@@ -417,7 +417,7 @@ namespace econnect.sync {
             requestBuilder.Add ("ShowPreparation", "true");
             requestBuilder.Add ("OrderCol", "endDate");
             requestBuilder.Add ("OrderDir", "asc");
-            requestBuilder.Add ("Limit", (ushort) 50);
+            requestBuilder.Add ("Limit", ApiConstants.GeneralProductionPageSize);
             return await DoGet<ResponseListData<MachineGeneralProduction>> (ApiConstants.PathMachineProductionGeneral, requestBuilder);
         }
         /// <summary>

@@ -23,5 +23,9 @@ namespace econnect.sync {
         /// Used as the HttpClient timeout, so a request that takes longer fails as RequestTimeout.
         /// </summary>
         internal const short WebServiceTimeoutSeconds = 90;
+        /// <summary>
+        /// The Limit of each general production request; a shorter page is the last one.
+        /// </summary>
+        internal const ushort GeneralProductionPageSize = 50;
     }
 }

@@ -11,11 +11,6 @@ namespace econnect.sync
     public class SyncOutput
     {
         /// <summary>
-        /// The page size of the general production requests; a shorter page is the last one.
-        /// </summary>
-        private const int GeneralProductionPageSize = 50;
-
-        /// <summary>
         /// Where an item that never ran starts from.
         /// </summary>
         private static readonly DateTime DefaultLastModified = new DateTime(2000, 1, 1);
@@ -105,7 +100,7 @@ namespace econnect.sync
                         afterEndDate = page.Last().EndDate.Value;
                     }
                 }
-                while (page.Count >= GeneralProductionPageSize);
+                while (page.Count >= ApiConstants.GeneralProductionPageSize);
             }
 
             return new RemoteDataGeneralProduction(runs.OrderBy(x => x.EndDate).ToList());
