@@ -4,6 +4,11 @@ namespace econnect.sync
 {
     public class SyncItem
     {
+        /// <summary>
+        /// Where an item that never ran starts from.
+        /// </summary>
+        public static readonly DateTime DefaultLastModified = new DateTime(2000, 1, 1);
+
         public string Name { get; set; }
 
         public int DataSourceId { get; set; }

@@ -11,11 +11,6 @@ namespace econnect.sync
     public class SyncOutput
     {
         /// <summary>
-        /// Where an item that never ran starts from.
-        /// </summary>
-        private static readonly DateTime DefaultLastModified = new DateTime(2000, 1, 1);
-
-        /// <summary>
         /// An item's LastModified moves on, and the config is saved, only when its output was
         /// written.
         /// </summary>
@@ -71,7 +66,7 @@ namespace econnect.sync
             var runs = new List<MachineGeneralProduction>();
             foreach (var preparation in new[] { false, true })
             {
-                var afterEndDate = item.LastModified ?? DefaultLastModified;
+                var afterEndDate = item.LastModified ?? SyncItem.DefaultLastModified;
                 List<MachineGeneralProduction> page;
                 do
                 {

@@ -46,7 +46,7 @@ namespace econnect.sync
             {
                 // Used when an item has never synced, so the query's LastModified variable covers
                 // all rows from 2000 on.
-                dtLastModified = new DateTime(2000, 1, 1, 0, 0, 0);   // Default 1 Jan 2000
+                dtLastModified = SyncItem.DefaultLastModified;
             }
             // Passed as text in yyyy-MM-dd HH:mm:ss form. The query expression is expected to
             // reference the LastModified variable.
